@@ -269,8 +269,8 @@ namespace InkExcelGeneration {
         outFile = string.Format("{0}-{1}-{2:0000}{3:00}{4:00}-{5}-{6}", job.inkComment, job.publicationName, job.pubDate.Year, job.pubDate.Month, job.pubDate.Day, job.editionName, sectionNameList);
       }
 
-      string tempFile = Globals.tempFolder + "\\" + outFile + ".xls";
-      string savedFile = outputFolder + "\\" + outFile + ".xls";
+      string tempFile = Path.Combine(Globals.tempFolder, outFile + ".xls");
+      string savedFile = Path.Combine(outputFolder, outFile + ".xls");
 
       int worksheetIndex = 0;
 
