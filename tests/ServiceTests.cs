@@ -116,8 +116,8 @@ namespace InkExcelGeneration.Tests
 			Queue(920, 920, 0, "", 1, "Ink run");
 
 			WaitFor(() => Queued(920) == 0);
-			WaitFor(() => Directory.GetFiles(Path.Combine(MailDir, "new")).Any(f => File.ReadAllText(f).Contains("Subject: Ink run Daily-05032024")));
-			string mail = Directory.GetFiles(Path.Combine(MailDir, "new")).Select(File.ReadAllText).Single(m => m.Contains("Subject: Ink run Daily-05032024"));
+			string mail = null;
+			WaitFor(() => (mail = Directory.GetFiles(Path.Combine(MailDir, "new")).Select(File.ReadAllText).SingleOrDefault(m => m.Contains("Subject: Ink run Daily-05032024"))) != null);
 			Assert.Contains("To: <finance@company.example>", mail);
 			Assert.Contains("Cc: <management@company.example>", mail);
 			Assert.Contains("filename=\"Mail-Daily-20240305-A-Main.xls\"", mail);
