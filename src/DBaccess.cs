@@ -22,8 +22,8 @@ namespace InkExcelGeneration
 		}
 
 		/// <summary>
-		/// Each lookup loader returns the DataSet even on failure; errors go to errmsg, and the
-		/// DataSet may be empty.
+		/// Each lookup loader returns null on failure, with the error in errmsg, so the cached
+		/// lookups in Globals load it again on their next call.
 		/// </summary>
 		public DataSet GetEditionCollection(out string errmsg)
 		{
@@ -32,7 +32,7 @@ namespace InkExcelGeneration
 
 			SqlDataAdapter da = new SqlDataAdapter("SELECT DISTINCT EditionID AS ID, Name FROM EditionNames ORDER BY Name",connection);
 			try { da.Fill(ds); }
-			catch (Exception error) { errmsg = error.Message; }
+			catch (Exception error) { errmsg = error.Message; ds = null; }
 			return ds;
 		}
 
@@ -43,7 +43,7 @@ namespace InkExcelGeneration
 
 			SqlDataAdapter da = new SqlDataAdapter("SELECT DISTINCT SectionID AS ID, Name FROM SectionNames ORDER BY Name",connection);
 			try { da.Fill(ds); }
-			catch (Exception error) { errmsg = error.Message; }
+			catch (Exception error) { errmsg = error.Message; ds = null; }
 			return ds;
 		}
 
@@ -54,7 +54,7 @@ namespace InkExcelGeneration
 
 			SqlDataAdapter da = new SqlDataAdapter("SELECT DISTINCT EventNumber AS ID, EventName AS Name FROM EventCodes ORDER BY Name",connection);
 			try { da.Fill(ds); }
-			catch (Exception error) { errmsg = error.Message; }
+			catch (Exception error) { errmsg = error.Message; ds = null; }
 			return ds;
 		}
 
@@ -65,7 +65,7 @@ namespace InkExcelGeneration
 
 			SqlDataAdapter da = new SqlDataAdapter("SELECT DISTINCT StatusNumber AS ID, StatusName AS Name FROM StatusCodes ORDER BY Name",connection);
 			try { da.Fill(ds); }
-			catch (Exception error) { errmsg = error.Message; }
+			catch (Exception error) { errmsg = error.Message; ds = null; }
 			return ds;
 		}
 
@@ -77,7 +77,7 @@ namespace InkExcelGeneration
 			SqlDataAdapter da = new SqlDataAdapter("SELECT DISTINCT PublicationID AS ID,Name,PageFormatID,TrimToFormat,LatestHour,DefaultProofID,DefaultHardProofID,DefaultApprove FROM PublicationNames ORDER BY Name",connection);
 
 			try { da.Fill(ds); }
-			catch (Exception error) { errmsg = error.Message; }
+			catch (Exception error) { errmsg = error.Message; ds = null; }
 			return ds;
 		}
 
@@ -385,9 +385,6 @@ namespace InkExcelGeneration
 					// colour name picks the column.
 					if (lPrevInkID != three)
 					{
-						// The page index is reset on each new ink, so later inks overwrite page
-						// slots from position 0 rather than appending.
-						i = 0;
 						if (typ[0] == 'C')
 							strInkC = five;
 						if (typ[0] == 'M')
@@ -398,7 +395,7 @@ namespace InkExcelGeneration
 							strInkK = five;
 					}
 					// Page 0 counts as an empty slot and is skipped when building the page list.
-					// More than 16 distinct pages in one run of an ink throws IndexOutOfRange.
+					// More than 16 distinct pages in one set throws IndexOutOfRange.
 					bool found = false;
 					foreach (int n in pages)
 						if (n == two)

@@ -87,7 +87,7 @@ namespace InkExcelGeneration
 				logging = TryParse(setting["Logging"],false);
 				logFile = setting["LogFile"];
 				sendEmail = TryParse(setting["SendEmail"],false);
-				layoutHorizontal = TryParse(setting["LayoutHorizontal"],false);
+				layoutHorizontal = TryParse(setting["LayoutHorizontal"],true);
 				mailServer = setting["MailServer"];
 				mailTo = setting["MailTo"];
 				mailCC = setting["MailCC"];

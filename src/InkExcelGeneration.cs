@@ -15,6 +15,8 @@ using System.Drawing;
 namespace InkExcelGeneration {
   public class InkExcelGeneration : System.ServiceProcess.ServiceBase {
     private System.Timers.Timer t = null;
+    // False while the service is paused or stopped, so a poll that ends then leaves the timer off.
+    private bool polling = false;
     private System.ComponentModel.Container components = null;
 
     /// <summary>
@@ -105,35 +107,40 @@ namespace InkExcelGeneration {
       t = new System.Timers.Timer(Globals.pollInterval > 0 ? Globals.pollInterval * 1000 : 5000);
       t.Elapsed += new ElapsedEventHandler(t_Elapsed);
       // From here on t_Elapsed owns the timer: it stops it on entry and restarts it on every exit
-      // path.
+      // path while polling is on.
+      polling = true;
       t.Start();
 
       Globals.WriteToEventLog("Service started..", EventLogEntryType.Information);
     }
 
     protected override void OnContinue() {
+      polling = true;
       t.Start();
       Globals.WriteToEventLog("Service continued..", EventLogEntryType.Information);
     }
 
     protected override void OnPause() {
+      polling = false;
       t.Stop();
       Globals.WriteToEventLog("Service paused..", EventLogEntryType.Information);
     }
 
     protected override void OnShutdown() {
+      polling = false;
       t.Stop();
       Globals.WriteToEventLog("Service stopped (shutdown)", EventLogEntryType.Information);
     }
 
     protected override void OnStop() {
+      polling = false;
       t.Stop();
       Globals.WriteToEventLog("Service stopped", EventLogEntryType.Information);
     }
 
     private void t_Elapsed(object sender, System.Timers.ElapsedEventArgs e) {
       // Stopping first keeps a slow report from overlapping the next tick; every return below must
-      // call t.Start() or polling ends for good.
+      // call t.Start() unless the service was paused or stopped meanwhile, or polling ends for good.
       t.Stop();
 
       String errorMsg = "";
@@ -148,7 +155,7 @@ namespace InkExcelGeneration {
           Globals.WriteToEventLog("LookupNextExcelJob() returned error: " + errorMsg, EventLogEntryType.Error);
           if (appSwitch.TraceError == true)
             Trace.WriteLine(Globals.LogTimeStamp() + "LookupNextExcelJob() returned error: " + errorMsg);
-          t.Start();
+          if (polling) t.Start();
           return;
         }
 
@@ -167,7 +174,7 @@ namespace InkExcelGeneration {
             Globals.WriteToEventLog("Cannot access temp folder " + Globals.tempFolder, EventLogEntryType.Error);
             if (appSwitch.TraceError == true)
               Trace.WriteLine(Globals.LogTimeStamp() + "Directory " + Globals.tempFolder + " cannot be accessed");
-            t.Start();
+            if (polling) t.Start();
             return;
           }
 
@@ -180,7 +187,7 @@ namespace InkExcelGeneration {
               Globals.WriteToEventLog("Cannot access output folder " + outputFolder, EventLogEntryType.Error);
               if (appSwitch.TraceError == true)
                 Trace.WriteLine(Globals.LogTimeStamp() + "Directory " + outputFolder + " cannot be accessed");
-              t.Start();
+              if (polling) t.Start();
               return;
             }          
           }
@@ -192,18 +199,24 @@ namespace InkExcelGeneration {
             Globals.WriteToEventLog("GetProductionParameters() returned error: " + errorMsg, EventLogEntryType.Error);
             if (appSwitch.TraceError == true)
               Trace.WriteLine(Globals.LogTimeStamp() + "GetProductionParameters() returned error: " + errorMsg);
-            t.Start();
+            if (polling) t.Start();
             return;
           }
           Globals.WriteToEventLog(job.ToString(), EventLogEntryType.Information);
           
           // A job without a publication is still deleted below, so it is not retried endlessly.
           if (job.publicationID > 0) {
-            result = GenerateExcelReport(db, job, outputFolder, out errorMsg);
-            // A failed report is logged but the job is deleted anyway; it will not be regenerated
-            // automatically.
+            // A failed or throwing report is logged but the job is deleted anyway; it will not be
+            // regenerated automatically.
+            try {
+              result = GenerateExcelReport(db, job, outputFolder, out errorMsg);
+            }
+            catch (System.Exception excep) {
+              errorMsg = excep.Message;
+              result = false;
+            }
             if (!result) {
-              Globals.WriteToEventLog("GenerateExcelReport() returned error", EventLogEntryType.Error);
+              Globals.WriteToEventLog("GenerateExcelReport() returned error: " + errorMsg, EventLogEntryType.Error);
               if (appSwitch.TraceError == true)
                 Trace.WriteLine(Globals.LogTimeStamp() + "GenerateExcelReport() returned error");
             }
@@ -219,7 +232,7 @@ namespace InkExcelGeneration {
             Globals.WriteToEventLog("DeleteExcelJob() returned error: " + errorMsg, EventLogEntryType.Error);
             if (appSwitch.TraceError == true)
               Trace.WriteLine(Globals.LogTimeStamp() + "DeleteExcelJob() returned error: " + errorMsg);
-            t.Start();
+            if (polling) t.Start();
             return;
           }
         }
@@ -227,7 +240,7 @@ namespace InkExcelGeneration {
       catch (System.Exception excep) {
         Globals.WriteToEventLog(string.Format("Exception in t_Elapsed() - {0}", excep.Message), EventLogEntryType.Error);
       }
-      t.Start();
+      if (polling) t.Start();
     }
 
     /// <summary>
@@ -290,9 +303,8 @@ namespace InkExcelGeneration {
       }
 
       excel.Worksheets.Add();
-      // The sheet is named after the file name, so the sheet name has the same length and
-      // character limits as an Excel sheet name.
-      excel.Worksheets[worksheetIndex].Name = outFile;
+      // The sheet is named after the file name, cut to the 31 characters an Excel sheet name allows.
+      excel.Worksheets[worksheetIndex].Name = outFile.Length > 31 ? outFile.Substring(0, 31) : outFile;
       Cells cells = excel.Worksheets[worksheetIndex].Cells;
       Aspose.Excel.Cell cell = cells[0, 0];
 

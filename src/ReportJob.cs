@@ -56,11 +56,6 @@ namespace InkExcelGeneration
 			_inkComment = "";
 		}
 
-		/// <summary>
-		/// There is no emailSubject parameter, so the name on the right of this assignment binds to
-		/// the property and assigns the current field to itself. The subject stays null until it is
-		/// set, and _inkComment also stays null.
-		/// </summary>
 		public ReportJob(int productionID, 
 			             int pressRunID, 
 			             bool saveToFolder, 
@@ -68,6 +63,7 @@ namespace InkExcelGeneration
 			             bool sendEmail, 
 			             string emailRecipient,
 						 string emailCC,
+						 string emailSubject,
 						 string emailBody,
 			             DateTime eventTime)
 		{
@@ -91,6 +87,7 @@ namespace InkExcelGeneration
 			_editionName = "";
 			_editionID = 0;
 			sectionNameList = new ArrayList();
+			_inkComment = "";
 		}
 
 		public override string ToString()

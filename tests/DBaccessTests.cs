@@ -64,6 +64,7 @@ namespace InkExcelGeneration.Tests
 			AddInk(800, 1, "C", "1", 1, "10,20,30", 1);
 			AddInk(800, 1, "C", "4", 1, "10,20,30", 1);
 			AddInk(800, 1, "K", "1", 2, "5,6,7", 1);
+			AddInk(800, 1, "K", "5", 2, "5,6,7", 1);
 			AddInk(800, 2, "M", "3", 3, "1,2,3", 2);
 			int zones;
 
@@ -71,7 +72,7 @@ namespace InkExcelGeneration.Tests
 
 			Assert.Equal("", errmsg);
 			Assert.Equal(3, zones);
-			Assert.Equal(new[] { "Main|1|1 , 4|1|10,20,30|||5,6,7", "Sport|1|3|3||1,2,3||" },
+			Assert.Equal(new[] { "Main|1|1 , 4 , 5|1|10,20,30|||5,6,7", "Sport|1|3|3||1,2,3||" },
 				ds.Tables[0].Rows.Cast<DataRow>().Select(r => string.Join("|", r["Section"], r["Sheet"], r["Pages"], r["LowestPage"], r["InkC"], r["InkM"], r["InkY"], r["InkK"])));
 
 			// A page number that is not a number aborts the whole report.
@@ -108,8 +109,10 @@ namespace InkExcelGeneration.Tests
 
 			Assert.False(offline.LookupNextExcelJob(ref job, out errmsg));
 			Assert.NotEqual("", errmsg);
-			Assert.Empty(offline.GetSectionCollection(out errmsg).Tables);
+			Globals.sectionNameCollection = offline.GetSectionCollection(out errmsg);
 			Assert.NotEqual("", errmsg);
+			// A failed load is not kept as the cache: the next lookup loads the names again.
+			Assert.Equal("Main", Globals.GetSectionNameFromID(1));
 		}
 
 		private static string[] Names(DataSet ds)

@@ -96,7 +96,8 @@ namespace InkExcelGeneration.Tests
 			Globals.layoutHorizontal = false;
 			try
 			{
-				ISheet sheet = SavedReport(910, "P", "run/job-output", "P-Daily-20240305-A-Main,Sport.xls");
+				ISheet sheet = SavedReport(910, "Proof", "run/job-output", "Proof-Daily-20240305-A-Main,Sport.xls");
+				Assert.Equal("Proof-Daily-20240305-A-Main,Spo", sheet.SheetName);
 
 				Assert.Equal(new[] { "||Cyan", "1|1 , 4|10|20", "2|2 , 3|1|3", "||Magenta", "1|1 , 4|30|40", "2|2 , 3| | ", "||Yellow", "1|1 , 4| | ",
 					"||Black", "1|1 , 4|50|60", "2|2 , 3|5|7", "Mean C|8.5", "Mean M|35", "Mean K|30.5" },
@@ -142,7 +143,7 @@ namespace InkExcelGeneration.Tests
 		}
 
 		[Fact]
-		public void RunWithoutPublicationOrInkDataIsRemovedWithoutAReport()
+		public void RunWithoutPublicationOrUsableInkDataIsRemovedWithoutAReport()
 		{
 			Queue(940, 940, 1, "", 0, "");
 			WaitFor(() => Queued(940) == 0);
@@ -153,6 +154,12 @@ namespace InkExcelGeneration.Tests
 			WaitFor(() => Queued(950) == 0);
 			Assert.Contains("GenerateExcelReport() returned error", ServiceHost.Log());
 			Assert.False(File.Exists("run/output/NoInk-Daily-20240305-A-Main.xls"));
+
+			AddRun(960, "BadZone", 1);
+			AddInk(960, 1, "C", "1", 1, "10,x", 1);
+			Queue(960, 960, 1, "", 0, "");
+			WaitFor(() => Queued(960) == 0);
+			Assert.False(File.Exists("run/output/BadZone-Daily-20240305-A-Main.xls"));
 		}
 	}
 }
