@@ -303,24 +303,18 @@ namespace InkExcelGeneration
 
 				while (reader.Read())
 				{
-					string typ;
-					string one;
-					int two;
-					long three;
-
 					// Columns are read in order: section ID, colour name, page number as text, ink
 					// ID, an int not used here, comma-separated zone values, an ignored string,
 					// copy-flat-separation set, sheet number.
 					int fld = 0;
-					int   zeroth   = reader.GetInt32(fld++);
-					typ  = reader.GetString(fld++);
-					one   = reader.GetString(fld++);
+					int    nRowSectionID = reader.GetInt32(fld++);
+					string strColorName = reader.GetString(fld++);
 					// The page number arrives as a string; int.Parse throws on a non-numeric
 					// value, which aborts the whole report and returns a null DataSet.
-					two   = int.Parse(one);
-					three  = reader.GetInt64(fld++);
+					int    nPage = int.Parse(reader.GetString(fld++));
+					long   lInkID = reader.GetInt64(fld++);
 					int    four  = reader.GetInt32(fld++);
-					string five  = reader.GetString(fld++);
+					string strZoneValues = reader.GetString(fld++);
 					string dummy = reader.GetString(fld++);
 					int    nCFSS = reader.GetInt32(fld++);
 					int    nSheetNo = reader.GetInt32(fld++);
@@ -342,20 +336,20 @@ namespace InkExcelGeneration
 							dRec["InkY"] = strInkY;
 							dRec["InkK"] = strInkK;
 
-							string s = "";
+							string strPages = "";
 							// 9999 remains as LowestPage when no non-zero page was collected.
-							int sMin = 9999;
+							int nLowestPage = 9999;
 							foreach (int k in pages)
 								if (k != 0)
 								{
-									if (k<sMin)
-										sMin = k;
-									if (s != "")
-										s += " , ";
-									s += k.ToString();
+									if (k<nLowestPage)
+										nLowestPage = k;
+									if (strPages != "")
+										strPages += " , ";
+									strPages += k.ToString();
 								}
-							dRec["Pages"] = s;
-							dRec["LowestPage"] = sMin;
+							dRec["Pages"] = strPages;
+							dRec["LowestPage"] = nLowestPage;
 
 							dRec["CopyFlatSeparationSet"] = nPrevCFSS;
 							dtable.Rows.Add(dRec);
@@ -373,40 +367,40 @@ namespace InkExcelGeneration
 
 					// The zone count is taken once, from the first non-empty zone string;
 					// "10,12,9" gives 3 zones. Later rows with a different count don't change it.
-					if (five != "" && numberOfZones == 0)
+					if (strZoneValues != "" && numberOfZones == 0)
 					{
-						string[] first = five.Split(',');
-						if (numberOfZones < first.Length)
-							numberOfZones = first.Length;
+						string[] zones = strZoneValues.Split(',');
+						if (numberOfZones < zones.Length)
+							numberOfZones = zones.Length;
 					}
 
 					// Colour values are stored only when the ink ID changes, so consecutive rows
 					// of the same ink keep the first zone string. Only the first letter of the
 					// colour name picks the column.
-					if (lPrevInkID != three)
+					if (lPrevInkID != lInkID)
 					{
-						if (typ[0] == 'C')
-							strInkC = five;
-						if (typ[0] == 'M')
-							strInkM = five;
-						if (typ[0] == 'Y')
-							strInkY = five;
-						if (typ[0] == 'K')
-							strInkK = five;
+						if (strColorName[0] == 'C')
+							strInkC = strZoneValues;
+						if (strColorName[0] == 'M')
+							strInkM = strZoneValues;
+						if (strColorName[0] == 'Y')
+							strInkY = strZoneValues;
+						if (strColorName[0] == 'K')
+							strInkK = strZoneValues;
 					}
 					// Page 0 counts as an empty slot and is skipped when building the page list.
 					// More than 16 distinct pages in one set throws IndexOutOfRange.
 					bool found = false;
 					foreach (int n in pages)
-						if (n == two)
+						if (n == nPage)
 						{	
 							found = true; break;
 						}
 					if (!found)
-						pages[i++] =  two;
-					lPrevInkID = three;
+						pages[i++] =  nPage;
+					lPrevInkID = lInkID;
 					nPrevCFSS = nCFSS;
-					nSectionID = zeroth;
+					nSectionID = nRowSectionID;
 					nSheetNumber = nSheetNo;
 				}
 
@@ -421,19 +415,19 @@ namespace InkExcelGeneration
 						dRec["InkY"] = strInkY;
 						dRec["InkK"] = strInkK;
 
-						string s = "";
-						int sMin = 9999;
+						string strPages = "";
+						int nLowestPage = 9999;
 						foreach (int k in pages)
 							if (k != 0)
 							{
-								if (k<sMin)
-									sMin = k;
-								if (s != "")
-									s += " , ";
-								s += k.ToString();
+								if (k<nLowestPage)
+									nLowestPage = k;
+								if (strPages != "")
+									strPages += " , ";
+								strPages += k.ToString();
 							}
-						dRec["Pages"] = s;
-						dRec["LowestPage"] = sMin;
+						dRec["Pages"] = strPages;
+						dRec["LowestPage"] = nLowestPage;
 
 						dRec["CopyFlatSeparationSet"] = nPrevCFSS;
 						dtable.Rows.Add(dRec);
