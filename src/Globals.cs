@@ -171,7 +171,7 @@ namespace InkExcelGeneration
 			return "";
 		}
 
-		public static string GetStatustNameFromID(int nID)
+		public static string GetStatusNameFromID(int nID)
 		{
 			if (statusNameCollection != null && !statusNameCollection.HasErrors)
 				foreach (DataRow row in statusNameCollection.Tables[0].Rows)

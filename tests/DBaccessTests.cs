@@ -93,7 +93,7 @@ namespace InkExcelGeneration.Tests
 			Assert.Equal(new[] { "Approved", "Printed" }, Names(db.GetEventCollection(out errmsg)));
 			Assert.Equal(new[] { "Done", "Ready" }, Names(db.GetStatusCollection(out errmsg)));
 			Assert.Equal(new[] { "Weekly", "B", "Printed", "Done" },
-				new[] { Globals.GetPublicationNameFromID(2), Globals.GetEditionNameFromID(2), Globals.GetEventNameFromID(10), Globals.GetStatustNameFromID(21) });
+				new[] { Globals.GetPublicationNameFromID(2), Globals.GetEditionNameFromID(2), Globals.GetEventNameFromID(10), Globals.GetStatusNameFromID(21) });
 
 			Globals.sectionNameCollection = db.GetSectionCollection(out errmsg);
 			Sql("INSERT INTO SectionNames (SectionID, Name) VALUES (@p0, @p1)", 9, "Weekend");
