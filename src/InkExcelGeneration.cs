@@ -888,9 +888,6 @@ namespace InkExcelGeneration {
     // Send generated report by e-mail
     //
     private void SendMail(ReportJob job, string attachmentFileName) {
-      string bodyText;
-      bodyText = string.Format("{0}-{1:00}{2:00}{3:0000}.xls", job.publicationName, job.pubDate.Day, job.pubDate.Month, job.pubDate.Year);
-
       System.Web.Mail.MailMessage mail;
       try {
         mail = new System.Web.Mail.MailMessage();
